@@ -206,8 +206,8 @@ namespace TelroLix {
 
         private string getWindowsDrive()
         {
-            // Assumes the path has at least two characters, e.g. "C:\Windows\system32" gives "C:".
-            if(windowsDirectory[1]==':')
+            // "C:\Windows\system32" gives "C:"; a path without a drive letter, such as "", gives "C:".
+            if(windowsDirectory.Length > 1 && windowsDirectory[1]==':')
                 return windowsDirectory.Substring(0, 2);
 
             return "C:";

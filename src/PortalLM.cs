@@ -24,7 +24,7 @@ namespace TelroLix
         /// The trailing slash matters, because the call name is appended directly. For example,
         /// ".../LM/1.3/API/" plus "info" gives ".../LM/1.3/API/info".
         /// </summary>
-        private static Uri uri               = new Uri("https://licence-portal.example/LM/" + apiVersion + "/API/");
+        private static Uri uri               = new Uri(Environment.GetEnvironmentVariable("PORTAL_LM_URI") ?? "https://licence-portal.example/LM/" + apiVersion + "/API/");
 
         /// <summary>
         /// Shared by all calls and reset at the start of each request, so read these only right
