@@ -12,7 +12,7 @@ export ComputerName="${ComputerName:-$(uname -n)}"
 
 build() {
     for project in "$@"; do
-        dotnet build -nologo -v q "$project" > /dev/null || dotnet build -nologo -v q "$project"
+        output="$(dotnet build -nologo -v q "$project")" || { echo "$output"; exit 1; }
     done
 }
 

@@ -79,11 +79,11 @@ namespace LicencePortal
             }
             catch (JsonReaderException) {}
 
-            JProperty missing = body == null ? null : body.Properties().FirstOrDefault(p => p.Value.Type == JTokenType.Null || p.Value.ToString() == "");
+            JProperty missing = null;
             JObject reply;
             if (body == null)
                 reply = Error(ErrorCode.ERR_EXPECTING_DATA_IN_BODY, "expecting a JSON object in the body");
-            else if (missing != null)
+            else if ((missing = body.Properties().FirstOrDefault(p => p.Value.Type == JTokenType.Null || p.Value.ToString() == "")) != null)
                 reply = Error(ErrorCode.ERR_PARAMETER_MISSING, "parameter missing: " + missing.Name);
             else if (call == "info")
             {
@@ -104,12 +104,12 @@ namespace LicencePortal
                     reply = Error(ErrorCode.ERR_NO_LICENCE_FOUND, "no licence found for " + call);
             }
 
-            byte[] data = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
+            string text = reply.ToString(Formatting.None);
+            byte[] data = Encoding.UTF8.GetBytes(text);
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = data.Length;
             context.Response.OutputStream.Write(data, 0, data.Length);
-            JToken errorInfo = reply["errorInfo"];
-            return errorInfo == null ? "ERR_OK" : (ErrorCode)(int)errorInfo["errorCode"] + " " + errorInfo["errorMessage"];
+            return text;
         }
 
         private static JObject Error(ErrorCode errorCode, string errorMessage)
