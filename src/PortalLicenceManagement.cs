@@ -20,14 +20,12 @@ namespace TelroLix
         {
             // The result code is passed back unchanged. Callers must check it, because the licence
             // counts are only what PortalLM wrote to them.
-            PortalLM.ErrorCode errorCode = PortalLM.floatingInitializeApp(application, userName, organisation, serialNo, licenceKey64, computerName, hardwareHash, out freeLicences, out maxLicences);
-            return errorCode;
+            return PortalLM.floatingInitializeApp(application, userName, organisation, serialNo, licenceKey64, computerName, hardwareHash, out freeLicences, out maxLicences);
         }
 
         public PortalLM.ErrorCode floatingRefreshApp(string application, string userName, string organisation, string serialNo, string licenceKey64, string computerName, string hardwareHash, out int freeLicences, out int maxLicences)  
         { 
-            PortalLM.ErrorCode errorCode = PortalLM.floatingRefreshApp(application, userName, organisation, serialNo, licenceKey64, computerName, hardwareHash, out freeLicences, out maxLicences);
-            return errorCode;
+            return PortalLM.floatingRefreshApp(application, userName, organisation, serialNo, licenceKey64, computerName, hardwareHash, out freeLicences, out maxLicences);
         }
 
         /// <summary>
@@ -35,13 +33,11 @@ namespace TelroLix
         /// floatingLogoutModule using the same serial number, computer name and hardware hash.
         /// </summary>
         public PortalLM.ErrorCode floatingLoginModule(string moduleShortCut, string serialNo, string computerName, string hardwareHash, out int freeLicences, out int maxLicences)  {
-            PortalLM.ErrorCode errorCode = PortalLM.floatingLoginModule(moduleShortCut, serialNo, computerName, hardwareHash, out freeLicences, out maxLicences);
-            return errorCode;
+            return PortalLM.floatingLoginModule(moduleShortCut, serialNo, computerName, hardwareHash, out freeLicences, out maxLicences);
         }
 
         public PortalLM.ErrorCode floatingLogoutModule(string moduleShortCut, string serialNo, string computerName, string hardwareHash, out int freeLicences, out int maxLicences)  {
-            PortalLM.ErrorCode errorCode = PortalLM.floatingLogoutModule(moduleShortCut, serialNo, computerName, hardwareHash, out freeLicences, out maxLicences);
-            return errorCode;
+            return PortalLM.floatingLogoutModule(moduleShortCut, serialNo, computerName, hardwareHash, out freeLicences, out maxLicences);
         }
     }
 
