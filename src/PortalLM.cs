@@ -696,10 +696,7 @@ namespace TelroLix
                 // TLS1.0 no longer supported!
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                string path = uri.AbsoluteUri;
-                string URL = path + page;
-
-                HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(URL);
+                HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(uri.AbsoluteUri + page);
                 myHttpWebRequest.UserAgent = agentName;
                 myHttpWebRequest.CookieContainer = myExternalServerCookies;
                 // With PreAuthenticate, the Basic header is sent up front on later requests to the
@@ -732,9 +729,6 @@ namespace TelroLix
                 }
 
                 WebResponse   webResponse  = myHttpWebRequest.GetResponse();
-                string        webHeaders   = webResponse.Headers.ToString();
-                string        ResponseUri  = webResponse.ResponseUri.ToString();
-                string        ContentType  = webResponse.ContentType;
                 Stream        Answer       = webResponse.GetResponseStream();
                 // The reply is decoded with the machine's default code page, not with the charset
                 // from the response headers.
@@ -770,10 +764,7 @@ namespace TelroLix
                 // TLS1.0 no longer supported!
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                string path = uri.AbsoluteUri;
-                string URL = path + page;
-
-                HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(URL);
+                HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(uri.AbsoluteUri + page);
                 myHttpWebRequest.UserAgent = agentName;
                 myHttpWebRequest.CookieContainer = myExternalServerCookies;
                 myHttpWebRequest.PreAuthenticate = true;
@@ -790,9 +781,6 @@ namespace TelroLix
                     stream.Write(data, 0, data.Length);
 
                 WebResponse   webResponse  = myHttpWebRequest.GetResponse();
-                string        webHeaders   = webResponse.Headers.ToString();
-                string        ResponseUri  = webResponse.ResponseUri.ToString();
-                string        ContentType  = webResponse.ContentType;
                 Stream        Answer       = webResponse.GetResponseStream();
                 // As in postHttpRequest, the reply text is decoded with the default code page.
                 StreamReader  _Answer      = new StreamReader(Answer, System.Text.Encoding.Default);
