@@ -171,8 +171,7 @@ namespace TelroLix
         /// </summary>
         public static string Serialize(Dictionary<String, String> dict)
         {
-            string serializedResult = JsonConvert.SerializeObject(dict);
-            return serializedResult;
+            return JsonConvert.SerializeObject(dict);
         }
 
 

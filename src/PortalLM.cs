@@ -823,9 +823,7 @@ namespace TelroLix
             // Only cookies that match the base URI are listed.
             foreach (Cookie cookie in cookies.GetCookies(uri))
             {
-                string name  = cookie.Name;
-                string value = cookie.Value;
-                LogFile.Write(3, "cook: " + name + ", " + value);
+                LogFile.Write(3, "cook: " + cookie.Name + ", " + cookie.Value);
             }
         }
 
