@@ -57,9 +57,9 @@ namespace TelroLix
 
             if (string.IsNullOrEmpty(an.Name))  return _LOG_CONSOLE; // console
 
-            string _fileName = an.Name;
-            _fileName += ".log";
-            return _fileName;
+            string fileName = an.Name;
+            fileName += ".log";
+            return fileName;
         }
 
         private static void initLogFile()

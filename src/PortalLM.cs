@@ -732,8 +732,8 @@ namespace TelroLix
                 Stream        Answer       = webResponse.GetResponseStream();
                 // The reply is decoded with the machine's default code page, not with the charset
                 // from the response headers.
-                StreamReader  _Answer      = new StreamReader(Answer, System.Text.Encoding.Default);
-                pageContent                = _Answer.ReadToEnd();
+                StreamReader  reader       = new StreamReader(Answer, System.Text.Encoding.Default);
+                pageContent                = reader.ReadToEnd();
                 Answer.Close();
                 webResponse.Close();
             }
@@ -783,8 +783,8 @@ namespace TelroLix
                 WebResponse   webResponse  = myHttpWebRequest.GetResponse();
                 Stream        Answer       = webResponse.GetResponseStream();
                 // As in postHttpRequest, the reply text is decoded with the default code page.
-                StreamReader  _Answer      = new StreamReader(Answer, System.Text.Encoding.Default);
-                pageContent                = _Answer.ReadToEnd();
+                StreamReader  reader       = new StreamReader(Answer, System.Text.Encoding.Default);
+                pageContent                = reader.ReadToEnd();
                 Answer.Close();
                 webResponse.Close();
             }
